@@ -1,0 +1,10 @@
+namespace Verity.Installer.Admin
+{
+    /// <summary>
+    /// Both values are optional; a null retention period or host name means the setting was not
+    /// supplied.
+    /// </summary>
+    public sealed record DeploymentSettings(
+        int? BackupRetentionDays,
+        string? Hostname = null);
+}
