@@ -47,7 +47,7 @@ public sealed class BootstrapClient
             body.TenantId, body.DockerComposeYaml, body.EnvFile, body.SetupGuideMarkdown, body.BackupScript);
         // Failures never come back as a ClaimResult; they always surface as BootstrapException, so
         // callers must catch it.
-        return new ClaimResult(true, bundle, null, null);
+        return new ClaimResult(true, bundle, null);
     }
 
     private sealed record ClaimRequest(

@@ -3,9 +3,9 @@ namespace Verity.Installer.Hosting;
 public sealed record VolumePlacement(
     string Volume,
     VolumeStorage Storage,
-    string HostPath,
-    string DevicePath,
-    string Note);
+    string? HostPath,
+    string? DevicePath,
+    string? Note);
 
 /// <summary>
 /// One installed deployment; Volumes defaults to empty so older manifests without that field still
@@ -14,7 +14,7 @@ public sealed record VolumePlacement(
 public sealed record DeploymentRecord(
     string Label,
     string Directory,
-    string TenantId,
+    string? TenantId,
     DateTimeOffset InstalledUtc)
 {
     public IReadOnlyList<VolumePlacement> Volumes { get; init; } = [];

@@ -790,7 +790,7 @@ public sealed class DeploymentAdmin
     private static bool SameLabel(DeploymentRecord record, string label) =>
         string.Equals(record.Label, label, StringComparison.OrdinalIgnoreCase);
 
-    private static string SanitizeForPath(string label)
+    internal static string SanitizeForPath(string label)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
         // Each invalid file-name character is replaced by '_' rather than removed, so "a/b"

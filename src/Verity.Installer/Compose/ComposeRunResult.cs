@@ -3,4 +3,7 @@ namespace Verity.Installer.Compose;
 /// <summary>
 /// Output holds the text captured from the run, whether it succeeded or failed.
 /// </summary>
-public sealed record ComposeRunResult(bool Success, string Output);
+public sealed record ComposeRunResult(int ExitCode, string Output)
+{
+    public bool Success => ExitCode == 0;
+}

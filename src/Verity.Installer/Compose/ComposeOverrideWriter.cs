@@ -30,7 +30,7 @@ public sealed class ComposeOverrideWriter
         var path = System.IO.Path.Combine(deploymentDirectory, FileName);
         // Only bind-mount placements with a device path go into the file. Null entries and other
         // storage kinds are dropped.
-        var binds = placements.Where(p => p is not null && p.Storage == StorageKind.BindMount && p.DevicePath is not null).ToList();
+        var binds = placements.Where(p => p is not null && p.Storage == VolumeStorage.Bind && p.DevicePath is not null).ToList();
 
         if (binds.Count == 0)
         {

@@ -5,6 +5,6 @@ namespace Verity.Installer.Admin
     /// supplied.
     /// </summary>
     public sealed record DeploymentSettings(
-        int? BackupRetentionDays,
+        int? RetentionDays,
         string? Hostname = null);
 }

@@ -1,19 +1,19 @@
 namespace Verity.Installer.Docker;
 
 public sealed record DockerInstallOption(
-    string Title,
+    string Name,
     string Description,
-    string LinkText,
+    string LinkLabel,
     string Url);
 
 /// <summary>
-/// Platform, Installed and CanStart default to unset, not installed, and cannot start.
+/// Platform, IsInstalled and NeedsStart default to unset, not installed, and cannot start.
 /// </summary>
 public sealed record DockerStatus(
     bool EngineFound,
     bool ComposeFound,
-    string Version,
+    string? Version,
     IReadOnlyList<DockerInstallOption> InstallOptions,
     string? Platform = null,
-    bool Installed = false,
-    bool CanStart = false);
+    bool IsInstalled = false,
+    bool NeedsStart = false);

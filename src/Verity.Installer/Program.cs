@@ -278,7 +278,16 @@ app.MapPost("/api/wizard/deployments", async (
         return Results.BadRequest(new { error = "A label is required (e.g. \"Navigator\") — used only to name the local install folder." });
     }
 
-    var claim = await bootstrap.ClaimAsync(request.ClaimCode, ct);
+    ClaimResult claim;
+    try
+    {
+        claim = await bootstrap.ClaimAsync(request.ClaimCode, ct);
+    }
+    catch (BootstrapException ex)
+    {
+        claim = ClaimResult.Failure(ex.Message);
+    }
+
     if (!claim.Success || claim.Bundle is null)
     {
         return Results.BadRequest(new { error = claim.Error });
@@ -411,7 +420,7 @@ app.MapGet("/api/deployments/{label}/update-logs/{id}", async (string label, str
 app.MapGet("/api/deployments/{label}/health", async (string label, DeploymentAdmin admin, CancellationToken ct) =>
     await WithDeploymentAsync(admin, label, async record =>
     {
-        var report = await admin.CheckHealthAsync(record, ct: ct, allowedLag: TimeSpan.FromSeconds(5));
+        var report = await admin.CheckHealthAsync(record, null, ct, TimeSpan.FromSeconds(5));
         return Results.Ok(report);
     }));
 
@@ -644,3 +653,13 @@ static bool OpenBrowser(string url)
 }
 
 public partial class Program;
+
+public sealed record OpenExternalRequest(string Url);
+public sealed record LayoutRequest(string? InstallRoot, string? DataRoot);
+public sealed record BrowseRequest(string? Field, string? Current);
+public sealed record ClaimDeploymentRequest(string Label, string ClaimCode);
+public sealed record TrialRequestRequest(string DisplayName, string ContactEmail, string Product);
+public sealed record DeleteEverythingRequest(string? Confirm);
+public sealed record RetentionRequest(int Days);
+public sealed record StorageRequest(string Volume, string HostPath);
+public sealed record AdoptRequest(string Label, string Directory);
