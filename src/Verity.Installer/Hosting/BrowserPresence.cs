@@ -43,11 +43,6 @@ public sealed class BrowserPresence
 
     private sealed class Work(BrowserPresence presence) : IDisposable
     {
-        private int disposed;
-
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref disposed, 1) == 0) presence.End();
-        }
+        public void Dispose() => presence.End();
     }
 }
