@@ -39,10 +39,8 @@ try {
 
     # The user may run Docker without administrator rights.
     Write-Status 'running' 'group'
-    $group = Get-LocalGroup -Name 'docker-users' -ErrorAction SilentlyContinue
-    if (-not $group) { $group = New-LocalGroup -Name 'docker-users' }
-    if (-not (Get-LocalGroupMember -Group $group -Member $User -ErrorAction SilentlyContinue)) {
-        Add-LocalGroupMember -Group $group -Member $User
+    if (-not (Get-LocalGroupMember -Group 'docker-users' -Member $User -ErrorAction SilentlyContinue)) {
+        Add-LocalGroupMember -Group 'docker-users' -Member $User
     }
 
     if ($restartNeeded) { Write-Status 'restart-needed' } else { Write-Status 'done' }
