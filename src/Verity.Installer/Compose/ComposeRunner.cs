@@ -66,7 +66,14 @@ public sealed class ComposeRunner
     }
 
     public Task<ComposeRunResult> LogsAsync(string directory, int lines, CancellationToken ct) =>
-        DockerAsync(directory, null, ct, "compose", "logs", "--no-color", "--tail", lines.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        LogsAsync(directory, lines, null, ct);
+
+    /// <summary>The last lines of every service's log, or of one service's.</summary>
+    private static Task<ComposeRunResult> LogsAsync(string directory, int lines, string? service, CancellationToken ct)
+    {
+        string[] args = ["compose", "logs", "--no-color", "--tail", lines.ToString(System.Globalization.CultureInfo.InvariantCulture)];
+        return DockerAsync(directory, null, ct, service is null ? args : [.. args, service]);
+    }
 
     public Task<ComposeRunResult> DeleteWithVolumesAsync(string directory, CancellationToken ct) =>
         DockerAsync(directory, null, ct, "compose", "down", "--volumes");
@@ -110,7 +117,7 @@ public sealed class ComposeRunner
         DockerAsync(directory, null, ct, "volume", "rm", name);
 
     /// <summary>"Docker Engine VERSION", or null when the engine does not answer.</summary>
-    public async Task<string?> DockerVersionAsync(string directory, CancellationToken ct)
+    public async Task<string?> DockerVersionAsync(string? directory, CancellationToken ct)
     {
         var result = await DockerAsync(directory, null, ct, "version", "--format", "{{.Server.Version}}");
         return result.Success ? "Docker Engine " + result.Output.Trim() : null;
@@ -120,8 +127,7 @@ public sealed class ComposeRunner
     {
         var ids = await ContainerIdsAsync(directory, service, ct);
         var state = ids.Length == 0 ? null : ContainerState.Parse((await DockerAsync(directory, null, ct, "inspect", ids[0])).Output);
-        var logs = await DockerAsync(directory, null, ct,
-            "compose", "logs", "--no-color", "--tail", lines.ToString(System.Globalization.CultureInfo.InvariantCulture), service);
+        var logs = await LogsAsync(directory, lines, service, ct);
         return (state, logs.Output);
     }
 
@@ -132,7 +138,7 @@ public sealed class ComposeRunner
         limit.CancelAfter(budget);
         try
         {
-            return (await DockerAsync(null, null, limit.Token, "version", "--format", "{{.Server.Version}}")).Success;
+            return await DockerVersionAsync(null, limit.Token) is not null;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
