@@ -295,7 +295,7 @@ app.MapPost("/api/wizard/deployments", async (
 
     var record = await admin.RegisterAsync(request.Label, claim.Bundle, ct);
 
-    session.Deployments.RemoveAll(d => d.Label == request.Label);
+    session.Deployments.RemoveAll(d => string.Equals(d.Label, request.Label, StringComparison.OrdinalIgnoreCase));
     session.Deployments.Add(new ClaimedDeployment(request.Label, record.Directory, claim.Bundle));
     // Redeemed — stop offering this code again if the page comes back to life.
     pending.Clear(request.ClaimCode);

@@ -50,6 +50,7 @@ public sealed class DeploymentHealthTests
         Assert.Contains("not signed in", await Diagnose("manifest unknown; pull access denied", S("web", "exited")));
         Assert.Contains("does not exist in the registry", await Diagnose("manifest for web:9 not found"));
         Assert.Contains("out of disk space", await Diagnose("write: no space left on device"));
+        Assert.StartsWith("These services did not come up: web.", await Diagnose("mkdir /srv: permission denied", S("web", "exited")));
         Assert.StartsWith("No containers exist", await Diagnose(""));
     }
 }

@@ -66,6 +66,7 @@ public sealed class DockerPathTests
             new VolumePlacement("uploads", VolumeStorage.Bind, "/data/a_b/uploads", "/data/a_b/uploads", null),
             new VolumePlacement("postgres-data", VolumeStorage.Bind, "/data/a_b/postgres-data", "/data/a_b/postgres-data", null)],
             HostLayout.Plan("a/b", "/data", ["uploads", "postgres-data"]));
+        Assert.Equal("/data/__/uploads", HostLayout.Plan("..", "/data", ["uploads"])[0].HostPath);
     }
 }
 
@@ -155,6 +156,15 @@ public sealed class HubClientTests
             Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
     }
 
+    private sealed class Silent : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new InvalidOperationException();
+        }
+    }
+
     private static HttpClient Hub(HttpStatusCode status, string body) => new(new Answer(status, body)) { BaseAddress = new Uri("http://hub.test") };
 
     [Fact]
@@ -166,6 +176,8 @@ public sealed class HubClientTests
         Assert.Equal("Trial request failed (502).", (await new TrialRequestClient(Hub(HttpStatusCode.BadGateway, "<html>")).RequestAsync("a", "b", "c", default)).Error);
         Assert.False((await new TrialRequestClient(Hub(HttpStatusCode.OK, """{"claimCode":" "}""")).RequestAsync("a", "b", "c", default)).Success);
         Assert.Empty(await new TrialRequestClient(Hub(HttpStatusCode.InternalServerError, "")).GetProductsAsync(default));
+        var slow = new HttpClient(new Silent()) { BaseAddress = new Uri("http://hub.test"), Timeout = TimeSpan.FromMilliseconds(50) };
+        Assert.Empty(await new TrialRequestClient(slow).GetProductsAsync(default));
     }
 
     [Fact]

@@ -794,7 +794,9 @@ public sealed class DeploymentAdmin
     {
         char[] invalid = Path.GetInvalidFileNameChars();
         // Each invalid file-name character is replaced by '_' rather than removed, so "a/b"
-        // becomes "a_b", and distinct labels rarely collapse to the same folder.
+        // becomes "a_b", and distinct labels rarely collapse to the same folder. A label made only
+        // of dots ("." or "..") would name the root itself or its parent, so its dots become '_' too.
+        if (label.All(c => c == '.')) return new string('_', label.Length);
         return new string(label.Select(c => invalid.Contains(c) ? '_' : c).ToArray());
     }
 

@@ -127,9 +127,9 @@ public static partial class DeploymentHealth
         // Regex.IsMatch throws on null, so a missing startup output is treated as no output.
         var logs = startupOutput ?? "";
 
-        // Order matters: the auth pattern includes the bare word "denied", which also matches
-        // "mounts denied" and similar text, so anything containing it is reported as a registry
-        // sign-in problem before the later checks get a look.
+        // Order matters: the auth pattern is checked before the later checks get a look. Its bare
+        // word "denied" leaves out "permission denied" and "mounts denied", which are not the
+        // registry's.
         if (RegistryAuthFailure().IsMatch(logs))
             return "The product images could not be downloaded because this machine is not signed in to "
                 + "the image registry (ghcr.io). This is something Quamelin needs to sort out with you — contact "
@@ -159,7 +159,7 @@ public static partial class DeploymentHealth
                 + ". Use the Logs button to see what they said, and send that to Quamelin support if it is not obvious.";
     }
 
-    [GeneratedRegex("denied|unauthorized|authentication required|requested access to the resource is denied", RegexOptions.IgnoreCase)]
+    [GeneratedRegex("(?<!permission |mounts )denied|unauthorized|authentication required|requested access to the resource is denied", RegexOptions.IgnoreCase)]
     private static partial Regex RegistryAuthFailure();
 
     [GeneratedRegex("manifest unknown|manifest for .* not found|repository does not exist", RegexOptions.IgnoreCase)]

@@ -136,11 +136,11 @@ public static partial class UpdateLog
     private static void Prune(string folder)
     {
         // Orders by name, not file time, because copying or touching a file changes its timestamp
-        // but not its name. A suffix sorts after the unsuffixed name under ordinal order ('-'
-        // comes after '.'), so a later clash in the same second counts as newer.
+        // but not its name. Compared without the extension, a suffix sorts after the unsuffixed
+        // name under ordinal order, so a later clash in the same second counts as newer.
         var oldFirst = Directory.EnumerateFiles(folder, "update-*.log")
             .Where(f => IdPattern().IsMatch(Path.GetFileNameWithoutExtension(f)))
-            .OrderByDescending(f => Path.GetFileName(f), StringComparer.Ordinal) // the name is the time, so this is newest first
+            .OrderByDescending(f => Path.GetFileNameWithoutExtension(f), StringComparer.Ordinal) // the name is the time, so this is newest first
             .Skip(Keep);
 
         foreach (var file in oldFirst)

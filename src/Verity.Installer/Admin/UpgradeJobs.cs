@@ -142,8 +142,10 @@ public sealed class UpgradeJobs
         }
         catch (Exception ex)
         {
-            // Also covers cancellation when the application stops, so success stays false and the
-            // message is always set before it is used below.
+            // Also covers cancellation when the application stops. Success is set back to false,
+            // since a throw after the health check passed still stops the update, and the message
+            // is always set before it is used below.
+            success = false;
             message = "The update stopped unexpectedly: " + ex.Message;
         }
 

@@ -81,6 +81,7 @@ public sealed class TrialRequestClient
             return list ?? new List<string>();
         }
         catch (Exception ex) when (ex is HttpRequestException
+                                  || ex is TaskCanceledException
                                   || ex is System.Text.Json.JsonException
                                   || ex is NotSupportedException)
         {

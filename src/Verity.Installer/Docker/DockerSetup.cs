@@ -58,9 +58,9 @@ public sealed class DockerSetup
 
         lock (gate)
         {
-            // A second Start while the script is still running returns the current state instead
-            // of launching another elevated copy.
-            if (running is not null && !running.HasExited) return State();
+            // A second Start while the permission prompt is up or the script is still running
+            // returns the current state instead of launching another elevated copy.
+            if (local is not null || (running is not null && !running.HasExited)) return State();
             local = new DockerSetupState("waiting");
         }
 
